@@ -325,12 +325,12 @@ namespace MelraToTablet
                     throw new ArgumentException();
                 }
 
-                DeviceType deviceType = DeviceType.Olympus;
+                DeviceType deviceType = DeviceType.DataCollector;
                 string serialNumber;
                 string serialNumberHardware;
                 if (type == "spectragnss")
                 {
-                    deviceType = DeviceType.SpectraGnss;
+                    deviceType = DeviceType.GnssReceiver;
                     serialNumber = await _pipeStream.ReadStringAsync();
                     serialNumberHardware = await _pipeStream.ReadStringAsync();
                     if (string.IsNullOrWhiteSpace(serialNumber))
@@ -348,10 +348,10 @@ namespace MelraToTablet
                 var args = new List<string>();
                 switch (device.Status)
                 {
-                    case DeviceStatus.Invalid:
+                    case DeviceStatus.Unknown:
                         throw new ArgumentException();
 
-                    case DeviceStatus.Active:
+                    case DeviceStatus.Registered:
                         args.Add("good");
                         args.Add("[" + name + "]");
                         Properties.Settings.Default.OlympusDeviceName = name;
@@ -359,7 +359,7 @@ namespace MelraToTablet
                         Status = SyncStatus.eSyncStatusLoggedIn;
                         break;
 
-                    case DeviceStatus.NotRegistered:
+                    case DeviceStatus.Available:
                         throw new ArgumentException();
 
                     case DeviceStatus.NameInUse:
@@ -367,7 +367,7 @@ namespace MelraToTablet
                         args.Add("inusename");
                         break;
 
-                    case DeviceStatus.UidInUse:
+                    case DeviceStatus.SerialNumberInUse:
                         args.Add("invalid");
                         args.Add("inuseserial");
                         break;
@@ -407,16 +407,16 @@ namespace MelraToTablet
 
                 switch (device.Status)
                 {
-                    case DeviceStatus.Invalid:
+                    case DeviceStatus.Unknown:
                         throw new Exception();
 
-                    case DeviceStatus.Active:
+                    case DeviceStatus.Registered:
                         args.Add("good");
                         args.Add("[" + deviceName + "]");
                         Status = SyncStatus.eSyncStatusLoggedIn;
                         break;
 
-                    case DeviceStatus.NotRegistered:
+                    case DeviceStatus.Available:
                         args.Add("needname");
                         Status = SyncStatus.eSyncStatusInvalidCredentials;
                         break;
@@ -424,7 +424,7 @@ namespace MelraToTablet
                     case DeviceStatus.NameInUse:
                         throw new Exception();
 
-                    case DeviceStatus.UidInUse:
+                    case DeviceStatus.SerialNumberInUse:
                         args.Add("inuse");
                         Status = SyncStatus.eSyncStatusInvalidCredentials;
                         break;
@@ -491,7 +491,7 @@ namespace MelraToTablet
             {
                 _log.Debug("Getting warranty information");
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                var warranty = await Client.Instance.GetWarrantyInfoAsync(SwerveApi.Application.MelraTo, SerialNumber);
+                var warranty = await Client.Instance.GetWarrantyInfoAsync(SwerveApi.Application.SurveyPro, SerialNumber);
                 _log.Debug($"Got warranty, status = {warranty.Status}");
                 _log.Debug($"Elapsed: {sw.Elapsed}");
 
@@ -574,11 +574,11 @@ namespace MelraToTablet
             var status = Status;
             if (_isLoggedIn && Status == SyncStatus.eSyncStatusLoggedIn)
             {
-                if (_synchronizer.SyncStatus == FileSyncStatus.InSync)
+                if (_synchronizer.SyncStatus == FileSyncStatus.Complete)
                 {
                     status = SyncStatus.eSyncStatusUpToDate;
                 }
-                else if (_synchronizer.SyncStatus == FileSyncStatus.NewChanges)
+                else if (_synchronizer.SyncStatus == FileSyncStatus.InProgress)
                 {
                     status = SyncStatus.eSyncStatusSync;
                 }
@@ -601,7 +601,7 @@ namespace MelraToTablet
             _log.DebugFormat("Reporting status: {0} {1} {2}%", status, file, percentComplete);
 
             string lastUpdate;
-            if ((_synchronizer.SyncStatus == FileSyncStatus.InSync || _synchronizer.SyncStatus == FileSyncStatus.FullSync) &&
+            if ((_synchronizer.SyncStatus == FileSyncStatus.Complete || _synchronizer.SyncStatus == FileSyncStatus.InProgress) &&
                 _synchronizer.LastSyncTime > DateTime.MinValue)
             {
                 lastUpdate = _synchronizer.LastSyncTime.ToUniversalTime().ToString("yyyyMMddHHmmss");
@@ -684,7 +684,7 @@ namespace MelraToTablet
             {
                 _log.Debug("Getting warranty information");
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                var warranty = await Client.Instance.GetWarrantyInfoAsync(SwerveApi.Application.MelraTo, SerialNumber);
+                var warranty = await Client.Instance.GetWarrantyInfoAsync(SwerveApi.Application.SurveyPro, SerialNumber);
                 _log.Debug("Got warranty info, status = " + warranty.Status);
                 _log.Debug($"Elapsed: {sw.Elapsed}");
 
@@ -728,9 +728,9 @@ namespace MelraToTablet
         {
             try
             {
-                await _apiClient.LoginAsync(username, password, organization, ClientType.Application);
+                await _apiClient.LoginAsync(username, password, organization, ClientType.SyncTablet);
                 var info = await _apiClient.GetDeviceInfoAsync(SerialNumber);
-                if (info.Status == DeviceStatus.Active && info.Name != null)
+                if (info.Status == DeviceStatus.Registered && info.Name != null)
                 {
                     if (!info.Name.Equals(Properties.Settings.Default.OlympusDeviceName, StringComparison.InvariantCultureIgnoreCase))
                     {

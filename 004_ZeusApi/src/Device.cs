@@ -7,12 +7,12 @@ namespace ZeusApi
 		}
 
 		/// <summary>
-		/// Any device type string other than "spectragnss" becomes LineLaser, so unknown types are
+		/// Any device type string other than "spectragnss" becomes DataCollector, so unknown types are
 		/// never rejected. Password is not copied and stays null.
 		/// </summary>
 		internal Device(ZeusApi.LANTALIA.Device lantaliaDevice)
 		{
-			Type = lantaliaDevice.DeviceType == "spectragnss" ? DeviceType.SpectraGnss : DeviceType.LineLaser;
+			Type = lantaliaDevice.DeviceType == "spectragnss" ? DeviceType.GnssReceiver : DeviceType.DataCollector;
 			Description = lantaliaDevice.Description;
 			SerialNumber = lantaliaDevice.SerialNumber;
 			ShortName = lantaliaDevice.ShortName;

@@ -114,7 +114,7 @@ namespace ZeusApi
         /// <returns>Returns 
         /// <see cref="Member"/> 
         /// the Member with the settings requested</returns>
-        public static async Task<Member> GetMemberAsync(this ZeusClient client, string memberId)
+        public static async Task<Member> GetMemberAsync(this ZeusClient client, string memberId = null)
         {
             Dictionary<string, string> data = new Dictionary<string, string>();
             // A null id sends getmember with no memberid at all, so the server decides which

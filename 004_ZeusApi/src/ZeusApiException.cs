@@ -3,6 +3,37 @@ using System;
 namespace ZeusApi
 {
     /// <summary>
+    /// Exception thrown when a call to the service fails; the more specific exceptions below derive
+    /// from it.
+    /// </summary>
+    public class ZeusApiNetworkException : Exception
+    {
+        public ZeusApiNetworkException()
+        {
+        }
+
+        public ZeusApiNetworkException(string message)
+            : base(message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Exception thrown when the caller is not signed in, or the service refuses its credentials.
+    /// </summary>
+    public class ZeusApiUnauthorizedException : Exception
+    {
+        public ZeusApiUnauthorizedException()
+        {
+        }
+
+        public ZeusApiUnauthorizedException(string message)
+            : base(message)
+        {
+        }
+    }
+
+    /// <summary>
     /// Exception thrown when a title we are trying to add exceeds the maximum length(currently 255).
     /// </summary>
     public class ZeusApiTitleException : ZeusApiNetworkException

@@ -66,6 +66,7 @@ namespace Tests
             Assert.Equal("/Devices/Tab/Jobs/", _cache.CloudSyncRootPath);
             Assert.Equal("/Devices/Tab/Jobs/a/b.txt", _cache.CloudPathFromLocalPath(Local("a", "b.txt")));
             Assert.Equal("/Devices/Tab/Jobs/", _cache.CloudPathFromLocalPath(_root));
+            Assert.Equal(Path.Combine("a", "b"), _cache.LocalPathFromCloudPath("/Devices/Tab/Jobs/a/b/"));
         }
 
         [Fact]

@@ -117,9 +117,9 @@ namespace MelraTo.Synchronizer
 				return false;
 			}
 
-			// The full path is normalized and trailing backslashes are trimmed, because
-			// IsWithinSyncFolder appends exactly one backslash to the root.
-			localPath = Path.GetFullPath(localPath).TrimEnd('\\');
+			// The full path is normalized and trailing separators are trimmed, because
+			// IsWithinSyncFolder appends exactly one separator to the root.
+			localPath = Path.GetFullPath(localPath).TrimEnd(Path.DirectorySeparatorChar);
 			try
 			{
 				// Check if the local directory exists, or if it needs to be created
@@ -737,7 +737,7 @@ namespace MelraTo.Synchronizer
 		private Task QueueDownload(CloudFile cloudFile, bool queuedFromSync)
 		{
 			// Get local path from the cloud file
-			string localPath = Path.Combine(_watcher.Path, _cache.LocalPathFromCloudPath(cloudFile.Path), cloudFile.Name.Replace('/', '\\'));
+			string localPath = Path.Combine(_watcher.Path, _cache.LocalPathFromCloudPath(cloudFile.Path), cloudFile.Name.Replace('/', Path.DirectorySeparatorChar));
 
 			// The download target has to stay inside the synchronized folder
 			if (!IsWithinSyncFolder(localPath))
@@ -2063,10 +2063,10 @@ namespace MelraTo.Synchronizer
 			}
 			try
 			{
-				// A trailing backslash is forced onto the root so that a sibling folder sharing a
+				// A trailing separator is forced onto the root so that a sibling folder sharing a
 				// prefix does not pass. With a root of C:\Sync, the path C:\Sync2\a.txt must not
 				// match.
-				string root = watcher.Path.TrimEnd('\\') + "\\";
+				string root = watcher.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 				// GetFullPath resolves ".." segments before the prefix test, so a cloud name such
 				// as "..\x" is judged by where it really lands.
 				return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);

@@ -217,7 +217,7 @@ namespace MelraTo.Synchronizer
         {
             // The result is relative to the local root, with no root prepended, unlike
             // CloudPathFromLocalPath.
-            var path = cloudPath.Substring(CloudSyncRootPath.Length).Replace('/', '\\').TrimEnd('\\');
+            var path = cloudPath.Substring(CloudSyncRootPath.Length).Replace('/', Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
             return path;
         }
 

@@ -105,6 +105,7 @@ namespace Tests
             var client = await _server.LoginAsync();
             var synchronizer = await StartAsync(client);
             Assert.True(Directory.Exists(_local));
+            Assert.True(Directory.Exists(_cachePath));
 
             var second = new FileSynchronizer(client, Path.Combine(_dir, "cache2"));
             Assert.False(await second.StartSynchronizingAsync(_local, CloudRoot, StandInFixture.User));

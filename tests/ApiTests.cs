@@ -6,6 +6,10 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using Xunit;
 using ZeusApi;
 using ZeusApi.Admin;
@@ -112,6 +116,31 @@ namespace Tests
         }
 
         [Fact]
+        public async Task RateLimitedUploadIsSentWholeAgain()
+        {
+            // A server that answers the first upload with a rate limit and the second with an
+            // error that ends it, keeping what each one received.
+            var received = new List<string>();
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Logging.ClearProviders();
+            await using var app = builder.Build();
+            app.MapPost("/lantalia/putfile", async (HttpRequest request) =>
+            {
+                received.Add(await new StreamReader(request.Body).ReadToEndAsync());
+                return Results.Json(new { Success = false, ErrorId = received.Count == 1 ? "RATE_LIMIT_REACHED" : "UNKNOWN_SERVER_ERROR", Message = "busy" }, statusCode: 500);
+            });
+            await app.StartAsync();
+
+            var client = new ZeusClient(app.Urls.First());
+            client.SetAuthentication("ticket", "filespace");
+            var content = Content("whole");
+            await Assert.ThrowsAsync<ZeusApiNetworkException>(() => client.UploadFileAsync(content, "/a.txt", DateTime.UtcNow, DateTime.UtcNow));
+            Assert.Equal(new[] { "whole", "whole" }, received);
+            Assert.True(content.CanRead);
+        }
+
+        [Fact]
         public async Task CancelledDownloadStops()
         {
             var client = await _server.LoginAsync();
@@ -152,6 +181,7 @@ namespace Tests
             var orgId = (await client.GetMemberAsync()).OrganizationId;
             var added = await client.AddDeviceAsync(new Device { OrganizationId = orgId, Type = DeviceType.GnssReceiver, ShortName = "rover", SerialNumber = "SN-1", Description = "GNSS", Password = "pw" });
             Assert.Equal((DeviceType.GnssReceiver, "rover", StandInFixture.Org), (added.Type, added.ShortName, added.OrgShortName));
+            Assert.Equal(DeviceType.GnssReceiver, (await client.UpdateDeviceAsync(await client.GetDeviceAsync(added.DeviceId))).Type);
 
             added.Type = DeviceType.DataCollector;
             added.Description = "Tablet";

@@ -1887,6 +1887,8 @@ namespace MelraTo.Synchronizer
 					// Automatically retry the upload a few times in case of an error
 					cloudFile = await Endjin.Core.Retry.Retriable.RetryAsync<CloudFile>(async () =>
 					{
+						// Each try sends the whole file, however far a failed try had read it
+						fileStream.Position = 0;
 						return await ApiClient.UploadFileAsync(fileStream, cloudFilePathName,
 							createTime, modifyTime, cancellationToken,
 							progress: bytesUploaded =>

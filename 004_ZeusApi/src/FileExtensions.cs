@@ -542,6 +542,7 @@ namespace ZeusApi
             // rethrown at once. The loop runs while attempt <= 5, so there are at most six tries
             // in all.
             var attempt = 0;
+            var startPosition = readStream.CanSeek ? readStream.Position : 0;
             do
                 {
                 try
@@ -557,11 +558,14 @@ namespace ZeusApi
                             {
                             throw new OperationCanceledException();
                             }
+
+                        // A retry sends the stream again from where it stood at the first try.
+                        readStream.Position = startPosition;
                         }
 
-                    // Each attempt wraps the same readStream in new content, so a retry sends
-                    // whatever the stream yields from its current state.
-                    using (var content = new StreamContent (readStream))
+                    // Each attempt wraps the same readStream in new content, which leaves the
+                    // caller's stream open for a retry and for the caller.
+                    using (var content = new LeaveOpenStreamContent (readStream))
                         {
                         // The progress handler is given to this client so the upload reports bytes
                         // as they are sent.
@@ -611,6 +615,21 @@ namespace ZeusApi
 
             // This is reached only after the sixth rate limited attempt.
             throw new ZeusApiNetworkException ("LantaliaUploadFileAsync -> Retry limit for download was reached");
+            }
+
+
+        /// <summary>
+        /// Stream content that does not close the stream it sends, which stays the caller's.
+        /// </summary>
+        private class LeaveOpenStreamContent : StreamContent
+            {
+            public LeaveOpenStreamContent (Stream content) : base (content)
+                {
+                }
+
+            protected override void Dispose (bool disposing)
+                {
+                }
             }
 
 

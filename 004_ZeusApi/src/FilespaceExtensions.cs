@@ -80,19 +80,22 @@ namespace ZeusApi
 
             // All Users should have full access for other tools to manipulate
             var groups = await GroupExtensions.GetGroupsAsync(client, filespace.OrganizationId);
-            // The group is matched by the exact name AllUsers; if none exists allUsers is null and
-            // the next call throws after the filespace was already created.
+            // The group is matched by the exact name AllUsers; an organization without it gets the
+            // filespace with only the entries the service set on creation.
             var allUsers = groups.FirstOrDefault(g => g.GroupName == "AllUsers");
             // AppendToExistingACL keeps any entries the service set on creation and adds the
             // AllUsers Editor entry beside them.
-            await client.LantaliaPostAsync<LANTALIA.ApiResponse>("putresourceacl", new System.Collections.Generic.Dictionary<string, string>
+            if (allUsers != null)
             {
-                { "resourceid", filespace.FilespaceId },
-                { "aclentry", allUsers.GroupId },
-                { "aclentrytype", "Group" },
-                { "aclentrylevel", "Editor" },
-                { "AppendToExistingACL", "true" }
-            });
+                await client.LantaliaPostAsync<LANTALIA.ApiResponse>("putresourceacl", new System.Collections.Generic.Dictionary<string, string>
+                {
+                    { "resourceid", filespace.FilespaceId },
+                    { "aclentry", allUsers.GroupId },
+                    { "aclentrytype", "Group" },
+                    { "aclentrylevel", "Editor" },
+                    { "AppendToExistingACL", "true" }
+                });
+            }
             return filespace;
 
         }

@@ -177,6 +177,14 @@ namespace Tests
             await WaitFor(() => Cloud("w1.txt") != null && Cached(s, Local("w1.txt")));
             var entryId = Cloud("w1.txt").EntryId;
 
+            // Each write of a burst cancels the pending upload; the newest stays pending and sends the last text.
+            MoveIn("burst.txt", "1");
+            await Task.Delay(200);
+            File.WriteAllText(Local("burst.txt"), "12");
+            await Task.Delay(1000);
+            Assert.Contains(Local("burst.txt"), s.GetUploadDownloadFilesUploading());
+            await WaitFor(() => Cloud("burst.txt") != null && CloudText("burst.txt") == "12");
+
             // A change within five minutes of the cached time is left alone.
             File.WriteAllText(Local("w1.txt"), "changed");
             MoveIn("sentinel.txt", "s");
@@ -189,6 +197,25 @@ namespace Tests
 
             File.Delete(Local("w2.txt"));
             await WaitFor(() => Cloud("w2.txt") == null);
+
+            // A delete that fails online, here on an expired session, stays cached, so the next
+            // full sync deletes the cloud file instead of downloading it back.
+            MoveIn("kept.txt", "k");
+            await WaitFor(() => Cloud("kept.txt") != null && Cached(s, Local("kept.txt")));
+            StandInServer.Session session;
+            lock (_server.Store.Lock)
+            {
+                session = _server.Store.Sessions[client.AuthorizationTicket];
+                _server.Store.Sessions.Remove(session.Ticket);
+            }
+            File.Delete(Local("kept.txt"));
+            await Task.Delay(1000);
+            Assert.True(Cached(s, Local("kept.txt")));
+            lock (_server.Store.Lock)
+                _server.Store.Sessions.Add(session.Ticket, session);
+            await SyncOnceAsync(s, _local);
+            Assert.Null(Cloud("kept.txt"));
+            Assert.False(File.Exists(Local("kept.txt")));
         }
 
         [Fact]

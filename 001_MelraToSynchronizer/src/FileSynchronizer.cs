@@ -314,8 +314,14 @@ namespace MelraTo.Synchronizer
 				CachedCloudFile cachedFile;
 				if (!_cache.Get(e.OldFullPath, out cachedFile))
 				{
-					// Just log it for now
 					_log.Debug($"The file isn't in the cache, so it's probably not online yet");
+					// A file that isn't online yet is uploaded under its new name
+					if (!File.GetAttributes(e.FullPath).HasFlag(FileAttributes.Directory))
+					{
+						CancelUpload(e.OldFullPath);
+						await QueueUpload(e.FullPath, false);
+						return;
+					}
 				}
 
 				// Cancel any uploads or downloads in both the original and new paths
@@ -576,8 +582,9 @@ namespace MelraTo.Synchronizer
 				}
 				finally
 				{
-					// Remove this task (probably a stale completed task) from the dictionary
-					tokens.TryRemove(localPath, out cts);
+					// Remove this task's own token from the dictionary, not one that a newer
+					// operation for the same path has added since
+					((ICollection<KeyValuePair<string, CancellationTokenSource>>)tokens).Remove(new KeyValuePair<string, CancellationTokenSource>(localPath, fileActionCancellation));
 				}
 			});
 		}
@@ -836,18 +843,18 @@ namespace MelraTo.Synchronizer
 					return;
 				}
 
-				// Delete it from the cache
-				_cache.Remove(localPath);
-
-				// Actually delete the file, swallow exceptions if it's deleted already
+				// Actually delete the file, swallow the exception if it's deleted already
 				try
 				{
 					await ApiClient.DeleteFileAsync(cloudPath);
 				}
-				catch (Exception)
+				catch (ZeusApiNotFoundException)
 				{
 					// Ignore it, the file/folder has been deleted already
 				}
+
+				// Delete it from the cache once it is gone online, so a failed delete is tried again
+				_cache.Remove(localPath);
 			});
 		}
 

@@ -46,8 +46,11 @@ namespace MelraToTablet
             {
                 try
                 {
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Tripod Data Systems\\MelraToMobile\\Settings", false);
-                    string connection = key?.GetValue("Connection") as string;
+                    string connection;
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Tripod Data Systems\\MelraToMobile\\Settings", false))
+                    {
+                        connection = key?.GetValue("Connection") as string;
+                    }
                     bool login = false;
                     if (connection != null)
                     {
@@ -69,6 +72,7 @@ namespace MelraToTablet
                         if (!await SyncNowAsync())
                         {
                             await LogoutAsync();
+                            Status = SyncStatus.eSyncStatusRunning;
                         }
                     }
                 }
@@ -89,8 +93,9 @@ namespace MelraToTablet
             {
                 await ReloginAsync();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _log.Error("Exception logging in from the previous session", e);
             }
 
             while (true)
@@ -198,14 +203,18 @@ namespace MelraToTablet
                         break;
 
                     case "progress":
+                        if (_downloadTask == null)
+                        {
+                            throw new ArgumentException("No download started");
+                        }
                         var args = new List<string>();
                         if (_downloadTask.IsCompleted)
                         {
-                            if (_downloadTask.IsCanceled)
+                            if (_downloadTask.IsCanceled || _downloadCts.IsCancellationRequested)
                             {
                                 args.Add("cancelled");
                             }
-                            else if (_downloadTask.IsFaulted)
+                            else if (_downloadTask.IsFaulted || !_downloadTask.Result)
                             {
                                 args.Add("fail");
                             }
@@ -227,7 +236,7 @@ namespace MelraToTablet
                         break;
 
                     case "stop":
-                        _downloadCts.Cancel();
+                        _downloadCts?.Cancel();
                         break;
 
                     default:
@@ -711,6 +720,7 @@ namespace MelraToTablet
                         if (!await SyncNowAsync())
                         {
                             await LogoutAsync();
+                            return;
                         }
                     }
                 }

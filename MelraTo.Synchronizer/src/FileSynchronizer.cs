@@ -557,7 +557,7 @@ namespace MelraTo.Synchronizer
 					await Task.Delay(delay, cts.Token).ConfigureAwait(false);
 
 					// Wait our turn to use a thread
-					if (await throttle.WaitAsync(-1, cts.Token).ConfigureAwait(false))
+					if (await throttle.WaitAsync(Timeout.Infinite, cts.Token).ConfigureAwait(false))
 					{
 						try
 						{

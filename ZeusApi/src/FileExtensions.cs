@@ -311,14 +311,13 @@ namespace ZeusApi
                 {"merge", merge ? "true" : "false"},
                 {"path",        cloudFilePathName}
                 };
-            UndeleteResponse result = await client.LantaliaPostAsync<UndeleteResponse>
+            UndeleteResponse info = await client.LantaliaPostAsync<UndeleteResponse>
                 (
                     "undeletefolder",
                     paramlist
                 );
 
             CloudFile newfile = null;
-            var info = result;
             // A folder restore must answer with a folder entry; any other answer is treated as a
             // failed call.
             if (info.IsFolder)
@@ -362,14 +361,13 @@ namespace ZeusApi
                 {"overwrite", overwrite ? "true" : "false"},
                 {"path",        cloudFilePathName}
                 };
-            UndeleteResponse result = await client.LantaliaPostAsync<UndeleteResponse>
+            UndeleteResponse info = await client.LantaliaPostAsync<UndeleteResponse>
                 (
                     "undeletefile",
                     paramlist
                 );
 
             CloudFile newfile = null;
-            var info = result;
             // A file restore must answer with a non-folder response that has at least one entry;
             // the first entry is the restored file.
             if (!info.IsFolder && info.Entries != null && info.Entries.Count() > 0)

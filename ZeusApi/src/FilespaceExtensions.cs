@@ -39,9 +39,8 @@ namespace ZeusApi
             {
                 { "filespaceid", filespaceId }
             });
-            // The response is cast to LANTALIA.Filespace, so the reply to getfilespace is read as a
-            // single filespace record.
-            return new Filespace((LANTALIA.Filespace)response);
+            // The reply to getfilespace is read as a single filespace record.
+            return new Filespace(response);
         }
         /// <summary>
         /// Adds a new filespace to an organization account and grants all users Editor access. The OrganizationId value must be known, and further
@@ -118,7 +117,7 @@ namespace ZeusApi
         /// to 100 entries. A fromEventId takes precedence over fromDate; one of the two is
         /// required.
         /// </summary>
-        public static async Task<IEnumerable<CloudActivity>> GetFilespaceActivityAsync(this ZeusClient client, FilespaceActivityOrder order, DateTime? fromDate, string fromEventId = null, int limit = 0x64)
+        public static async Task<IEnumerable<CloudActivity>> GetFilespaceActivityAsync(this ZeusClient client, FilespaceActivityOrder order, DateTime? fromDate, string fromEventId = null, int limit = 100)
         {
             // Without a bound filespace the call is treated as unauthorized rather than as a bad
             // argument.
@@ -126,22 +125,21 @@ namespace ZeusApi
             {
                 throw new ZeusApiUnauthorizedException();
             }
-            Dictionary<string, string> lookup = new Dictionary<string, string>
+            Dictionary<string, string> parameters = new Dictionary<string, string>
                 {
                     { "filespaceid", client.FilespaceId },
                     { "limit", limit.ToString() },
                     { "orderdirection", (order == FilespaceActivityOrder.FromPresentToPast) ? "desc":"asc" } };
             
-            Dictionary<string, string> lis = lookup;
             if (!string.IsNullOrWhiteSpace(fromEventId))
             {
-                lis.Add("sinceeventid", fromEventId);
+                parameters.Add("sinceeventid", fromEventId);
             }
             else if (fromDate.HasValue)
             {
                 // The date is sent in the service's own time format, so it must pass through
                 // FormatLantaliaTime.
-                lis.Add("sincecreatetime", client.FormatLantaliaTime(fromDate.Value));
+                parameters.Add("sincecreatetime", client.FormatLantaliaTime(fromDate.Value));
             }
             else
             {
@@ -149,10 +147,10 @@ namespace ZeusApi
                 throw new ArgumentNullException("fromDate");
             }
             var entries = new List<CloudActivity>();
-            var response = await client.LantaliaPostAsync<LANTALIA.ActivityResponse>("getfilespaceactivity", lis);
+            var response = await client.LantaliaPostAsync<LANTALIA.ActivityResponse>("getfilespaceactivity", parameters);
             foreach (var entry in response.Data)
             {
-                var val = "";
+                var path = "";
                 // Modified is the default, so any operation not matched in the switch is reported
                 // as a modification with an empty path.
                 CloudActivity act = new CloudActivity
@@ -168,7 +166,7 @@ namespace ZeusApi
                 {
                     case ZeusApi.LANTALIA.ActivityOperationType.New:
                         act.Activity = CloudActivityType.Added;
-                        val = entry.PathAfter;
+                        path = entry.PathAfter;
                         break;
                     case ZeusApi.LANTALIA.ActivityOperationType.Update:
                         // An update with no previous path is reported as an undelete.
@@ -179,13 +177,13 @@ namespace ZeusApi
                         {
                             act.Activity = CloudActivityType.Modified;
                         }
-                        val = entry.PathAfter;
+                        path = entry.PathAfter;
                         break;
                     case ZeusApi.LANTALIA.ActivityOperationType.Delete:
                         act.Activity = CloudActivityType.Deleted;
                         // Deletions have no path after the event, so the name comes from the path
                         // before it.
-                        val = entry.PathBefore;
+                        path = entry.PathBefore;
                         break;
                     case ZeusApi.LANTALIA.ActivityOperationType.Rename:
                         // Same parent folder, compared ignoring case, means only the name changed;
@@ -197,28 +195,28 @@ namespace ZeusApi
                         {
                             act.Activity = CloudActivityType.Moved;
                         }
-                        val = entry.PathAfter;
+                        path = entry.PathAfter;
                         break;
                     case ZeusApi.LANTALIA.ActivityOperationType.Copy:
                         act.Activity = CloudActivityType.Copied;
-                        val = entry.PathAfter;
+                        path = entry.PathAfter;
                         break;
                     // A move into this filespace from another appears here as an addition.
                     case ZeusApi.LANTALIA.ActivityOperationType.CrossFilespaceMoveDestination:
                         act.Activity = CloudActivityType.Added;
-                        val = entry.PathAfter;
+                        path = entry.PathAfter;
                         break;
                     // A move out of this filespace appears here as a deletion, named by its old
                     // path.
                     case ZeusApi.LANTALIA.ActivityOperationType.CrossFilespaceMoveSource:
                         act.Activity = CloudActivityType.Deleted;
-                        val = entry.PathBefore;
+                        path = entry.PathBefore;
                         break;
                 }
-                // val is empty when the operation was not matched, so both name and path come from
+                // path is empty when the operation was not matched, so both name and path come from
                 // an empty string.
-                act.FileName = client.GetFilename(val);
-                act.FilePath = client.GetPathname(val);
+                act.FileName = client.GetFilename(path);
+                act.FilePath = client.GetPathname(path);
                 entries.Add(act);
             }
             return entries;

@@ -23,8 +23,7 @@ namespace ZeusApi
         {
             // The single Administrator flag is sent as every admin-related permission below, so a
             // member is either granted all of them or none.
-            bool administrator = Member.Administrator;
-            string isAdmin = administrator.ToString();
+            string isAdmin = Member.Administrator.ToString();
 
             // Country, time zone, licence type, device manager and quick share are fixed here;
             // callers cannot choose them when creating a member.
@@ -69,8 +68,7 @@ namespace ZeusApi
         public static async Task<Member> UpdateMemberAsync(this ZeusClient client, Member Member)
         {
 
-            bool administrator = Member.Administrator;
-            string isAdmin = administrator.ToString();
+            string isAdmin = Member.Administrator.ToString();
 
             // The required fields and permission flags are always sent, so an update also resets
             // licence, device manager, quick share and all admin rights.

@@ -1477,7 +1477,7 @@ namespace MelraTo.Synchronizer
 						else
 						{
 							// Set when the local file must be kept instead of deleted
-							bool canDelete = false;
+							bool keepLocalCopy = false;
 
 							// Check if the local file has changed
 							// If the local file has changed, sync it back online
@@ -1491,9 +1491,9 @@ namespace MelraTo.Synchronizer
 								}
 
 								// Either way don't delete the local copy, as it is currently unsynced.
-								canDelete = true;
+								keepLocalCopy = true;
 							}
-							if (!canDelete)
+							if (!keepLocalCopy)
 							{
 								// Delete the local file as normal
 								try
@@ -1714,7 +1714,7 @@ namespace MelraTo.Synchronizer
 						else
 						{
 							// Set when the local folder must be kept instead of deleted
-							bool canDelete = false;
+							bool keepLocalCopy = false;
 
 							// Local folder exists, cloud folder doesn't exist, and it 
 							// wasn't renamed either. So it was either:
@@ -1735,9 +1735,9 @@ namespace MelraTo.Synchronizer
 								foldersToSync.Add(folder.FullName);
 
 								// Don't delete the local copy, as it is currently unsynced.
-								canDelete = true;
+								keepLocalCopy = true;
 							}
-							if (!canDelete)
+							if (!keepLocalCopy)
 							{
 								// Delete the local folder as normal
 								try
@@ -1791,31 +1791,31 @@ namespace MelraTo.Synchronizer
 				}
 
 				var cloudFileName = cloudFolderName + cloudFile.Name;
-				var f = new DirectoryInfo(Path.Combine(info.FullName, cloudFile.Name));
-				if (!IsWithinSyncFolder(f.FullName))
+				var localFolder = new DirectoryInfo(Path.Combine(info.FullName, cloudFile.Name));
+				if (!IsWithinSyncFolder(localFolder.FullName))
 				{
-					_log.Error($"Cloud folder maps outside the local sync folder, ignoring: {f.FullName}");
+					_log.Error($"Cloud folder maps outside the local sync folder, ignoring: {localFolder.FullName}");
 					continue;
 				}
-				if (!f.Exists)
+				if (!localFolder.Exists)
 				{
 					// Make sure we're not trampling on a file
-					if (File.Exists(f.FullName))
+					if (File.Exists(localFolder.FullName))
 					{
-						_log.Debug($"Conflict! Local file is a remote folder, renaming local file: {f.FullName}");
-						if (!RenameLocalConflict(f.FullName))
+						_log.Debug($"Conflict! Local file is a remote folder, renaming local file: {localFolder.FullName}");
+						if (!RenameLocalConflict(localFolder.FullName))
 						{
-							_log.WarnFormat(MelraTo.Synchronizer.Properties.Strings.UnableToRenameRemoteFileForFolder, f.FullName);
-							_log.Error($"Unable to rename the remote file so this folder cannot be synchronized: {f.FullName}");
+							_log.WarnFormat(MelraTo.Synchronizer.Properties.Strings.UnableToRenameRemoteFileForFolder, localFolder.FullName);
+							_log.Error($"Unable to rename the remote file so this folder cannot be synchronized: {localFolder.FullName}");
 							continue;
 						}
 					}
 					// Create the folder locally
-					_log.Debug($"Creating local folder: {f.FullName}");
+					_log.Debug($"Creating local folder: {localFolder.FullName}");
 					// Creating the folder happens while watching is off, so no created event
 					// uploads it back.
-					f.Create();
-					foldersToSync.Add(f.FullName);
+					localFolder.Create();
+					foldersToSync.Add(localFolder.FullName);
 				}
 			}
 

@@ -63,12 +63,12 @@ namespace MelraTo.Synchronizer
             {
                 // Trailing separators are dropped before comparing, so "C:\Sync\" and "C:\Sync"
                 // count as the same root and the cache is kept.
-                string value_preTrim = value.TrimEnd(new char[] { '\\', '/' });
+                string trimmedPath = value.TrimEnd(new char[] { '\\', '/' });
                 // Only a real change clears the cache, because entries are keyed by paths built
                 // from this root.
-                if (!LocalSyncRootPath.Equals(value_preTrim, StringComparison.OrdinalIgnoreCase))
+                if (!LocalSyncRootPath.Equals(trimmedPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    Properties.Settings.Default.LocalSyncRootPath = Path.GetFullPath(value_preTrim);
+                    Properties.Settings.Default.LocalSyncRootPath = Path.GetFullPath(trimmedPath);
                     ClearCache();
                 }
             }
@@ -88,10 +88,10 @@ namespace MelraTo.Synchronizer
             {
                 // Always stored with exactly one trailing "/", so "/a//" and "/a" both become
                 // "/a/".
-                string value2 = value.TrimEnd(new char[] { '\\', '/' }) + "/";
-                if (!CloudSyncRootPath.Equals(value2, StringComparison.OrdinalIgnoreCase))
+                string rootPath = value.TrimEnd(new char[] { '\\', '/' }) + "/";
+                if (!CloudSyncRootPath.Equals(rootPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    Properties.Settings.Default.CloudSyncRootPath = value2;
+                    Properties.Settings.Default.CloudSyncRootPath = rootPath;
                     ClearCache();
                 }
             }
